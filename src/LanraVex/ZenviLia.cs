@@ -19,7 +19,6 @@ namespace LanraVex
   using System.Security.Principal;
   using Microsoft.SharePoint;
   using Microsoft.SharePoint.Utilities;
-  using Microsoft.SharePoint.WebPartPages;
   using Microsoft.SharePoint.WebControls;
   using Microsoft.SharePoint.Administration;
   using System.Xml.Serialization;

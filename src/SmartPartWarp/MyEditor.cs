@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.Xml.Serialization;
 using System.Drawing.Drawing2D;
 using System.Web;
-using Infragistics.UltraGauge.Resources;
 
 
 namespace LanraVex
