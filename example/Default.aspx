@@ -32,6 +32,7 @@
     <lv:ZenviLia ID="KpiTiles" runat="server" Title="All KPIs" GaugeType="Tile" ChartWidth="120"
       RangeColors="f4cccc,fff2cc,d9ead3" Caption="[fa-line-chart] {name}<br/><b>{actual}</b> of {reference}"
       Query="select actual, goal, red, yellow, maximum, name, tooltip as &quot;Tooltip&quot; from kpi order by name" />
+    <div style="clear:both"></div>
     <h3>SQL Server: SELECT</h3>
     <lv:ZenviLia ID="ReturnsSql" runat="server" Title="Returns" GaugeType="KPI" StrConnection="[gauges]" Password="gauge"
       Query="select actual, goal, red, yellow from kpi where name = 'Returns'" />

@@ -380,7 +380,7 @@ namespace TdsServer
           types[i] = 0x68;
           w.Write(new byte[] { 0x68, 1 });
         }
-        else if (t == typeof(DateTime))
+        else if (t == typeof(DateTime) || t == typeof(DateOnly))
         {
           types[i] = 0x6F;
           w.Write(new byte[] { 0x6F, 8 });
@@ -448,7 +448,7 @@ namespace TdsServer
         }
         else if (types[i] == 0x6F)
         {
-          DateTime d = (DateTime)value;
+          DateTime d = value is DateOnly ? ((DateOnly)value).ToDateTime(TimeOnly.MinValue) : (DateTime)value;
           w.Write((byte)8);
           w.Write((int)(d.Date - new DateTime(1900, 1, 1)).TotalDays);
           w.Write((uint)Math.Round(d.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond));
