@@ -59,7 +59,7 @@ http {
 CONF
   nginx -c "$run/nginx.conf" &
   for i in $(seq 120); do
-    curl -s -o /dev/null http://127.0.0.1:8080/Default.aspx && return 0
+    curl -sf -o /dev/null http://127.0.0.1:8080/Default.aspx && return 0
     sleep 1
   done
   echo "the site did not answer: see $run/*.log" >&2
@@ -74,7 +74,8 @@ case "${1:-}" in
     cp -r tests/pages example/tests
     trap stop EXIT
     serve
-    dotnet test tests
+    dotnet test tests | tee "$run/test.log"
+    sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/p' "$run/test.log"
     ;;
   start)
     install
