@@ -136,6 +136,7 @@ namespace LanraVex.Tests
 
       string html = Part("GaugeType", "KPI", "StrConnection", "[gauges]", "Password", "gauge", "Options", "elevated=1|trace=1", "Query", query);
       Assert.Contains("<li>Executed elevated", html);
+      Assert.Contains("<li>CommandTimeout=45", html);
       Assert.Contains("<strong>31<", html);
 
       Assert.Contains("Connection Error: Login failed for user 'gauge'", Part("GaugeType", "KPI", "StrConnection", "[gauges]", "Password", "wrong", "Query", query));
