@@ -57,16 +57,6 @@ namespace System.Web.UI.WebControls.WebParts
       _Name = name;
       _Capabilities = capabilities;
     }
-
-    public string Name
-    {
-      get { return _Name; }
-    }
-
-    public ConsumerParameterCapabilities Capabilities
-    {
-      get { return _Capabilities; }
-    }
   }
 
   // placed on the page, as on every SharePoint page

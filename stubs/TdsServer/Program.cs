@@ -272,18 +272,11 @@ namespace TdsServer
 
     private string ParameterValue(byte[] data, ref int pos)
     {
-      byte type = data[pos];
-      if (type == 0x26)
+      // the part's parameters are strings: NVARCHAR, or NVARCHAR(MAX) when long
+      if (data[pos] != 0xE7)
       {
-        int length = data[pos + 2];
-        pos += 3 + length;
-        return length == 0 ? null : (length == 4 ? BitConverter.ToInt32(data, pos - 4) : BitConverter.ToInt64(data, pos - 8)).ToString();
+        throw new NotSupportedException("Parameter type 0x" + data[pos].ToString("X2") + " is not supported");
       }
-      if (type != 0xE7 && type != 0xEF && type != 0xA7 && type != 0xAF)
-      {
-        throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported");
-      }
-      Encoding encoding = (type == 0xE7 || type == 0xEF) ? Encoding.Unicode : Encoding.Latin1;
       bool plp = BitConverter.ToUInt16(data, pos + 1) == 0xFFFF;
       pos += 1 + 2 + 5;
       if (!plp)
@@ -295,7 +288,7 @@ namespace TdsServer
           return null;
         }
         pos += length;
-        return encoding.GetString(data, pos - length, length);
+        return Encoding.Unicode.GetString(data, pos - length, length);
       }
       ulong total = BitConverter.ToUInt64(data, pos);
       pos += 8;
@@ -311,7 +304,7 @@ namespace TdsServer
         pos += 4 + chunk;
       }
       pos += 4;
-      return encoding.GetString(value.ToArray());
+      return Encoding.Unicode.GetString(value.ToArray());
     }
 
     private void WriteResults(BinaryWriter w, NpgsqlCommand command, bool procedure)
