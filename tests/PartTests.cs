@@ -184,6 +184,13 @@ namespace LanraVex.Tests
       html = Part("GaugeType", "BulletGraph", "Caption", "{r}", "filter", "South",
         "Query", "select 1, 0, 0, 0, 100, region as r from sales where region = '{2}' limit 1");
       Assert.Contains(">South</div>", html);
+
+      // outside quotes a value goes in as a string literal; a value is not searched for placeholders again
+      html = Part("GaugeType", "BulletGraph", "Precision", "0", "Options", "trace=1", "Caption", "{r}|{q}|{f}|{n}|",
+        "region", "R&D", "q", "a {b}", "field", "O'Brien", "filter", "North,South",
+        "Query", "select 1, 0, 0, 0, 100, {region} as r, '{q}' as q, '{1}' as f, (select count(*) from sales where region in ({2})) as n");
+      Assert.Contains("R&D|a {b}|O'Brien|4|", html);
+      Assert.Contains("<li>Query String:region/&#39;R&amp;D&#39;/", html);
     }
 
     [Fact]
@@ -206,7 +213,7 @@ namespace LanraVex.Tests
       Assert.Contains("<style>.x{color:red}</style>Bottom", html);
       Assert.Contains(",300000);", html);
       Assert.Contains("<li><b>PreRender</b><li><b>Render</b>", html);
-      Assert.Contains("<li>Query=" + Sales, html);
+      Assert.Contains("<li>Query=" + WebUtility.HtmlEncode(Sales), html);
 
       Assert.DoesNotContain("<table", Part("GaugeType", "KPI", "AEdisabled", "1", "Query", Sales));
       Assert.DoesNotContain("<table", Part("GaugeType", "KPI", "Title", "Sales/disabled", "Query", Sales));

@@ -296,6 +296,18 @@ namespace LanraVex
       return;
     }
 
+    // "'" where a value put into the query at index stands outside quotes (and outside a stored
+    // procedure's parameter list), so that the value goes in as a string literal and never as SQL
+    private static string SqlQuote(string qry, int index)
+    {
+      string before = qry.Substring(0, Math.Max(index, 0));
+      if ((before.Split('\'').Length % 2 == 1) && !System.Text.RegularExpressions.Regex.IsMatch(before, ";\\s*@?\\w+\\s*=\\s*$"))
+      {
+        return "'";
+      }
+      return "";
+    }
+
     [ConnectionConsumer("Field")]
     public void SetConnectionInterface(IWebPartField provider)
     {
@@ -543,7 +555,7 @@ namespace LanraVex
                 }
                 else
                 {
-                  dmp += "<br>&nbsp;&nbsp;" + value;
+                  dmp += "<br>&nbsp;&nbsp;" + SPEncode.HtmlEncode(value);
                 }
               }
             }
@@ -694,10 +706,11 @@ namespace LanraVex
             string qry = _Query;
             if (myField != null)
             {
-              qry = qry.Replace("{1}", myField);
+              string fieldQuote = SqlQuote(qry, qry.IndexOf("{1}"));
+              qry = qry.Replace("{1}", fieldQuote + myField.Replace("'", "''") + fieldQuote);
               if (trace)
               {
-                dmp += "<li>Connection value=" + myField;
+                dmp += "<li>Connection value=" + SPEncode.HtmlEncode(myField);
               }
             }
             if (filterProviders.Count > 0)
@@ -726,6 +739,11 @@ namespace LanraVex
                       if ((f > 0) && (qry.Substring(f - 1, 1) == "'"))
                       {
                         apo = "'";
+                      }
+                      string quote = SqlQuote(qry, f);
+                      if (quote != "")
+                      {
+                        apo = quote; // outside quotes each value goes in as a string literal
                       }
                       bool filtered = false;
                       string filtervalue = "";
@@ -757,7 +775,7 @@ namespace LanraVex
                         {
                           if (trace)
                           {
-                            dmp += "<br>&nbsp;&nbsp;" + filtervalue;
+                            dmp += "<br>&nbsp;&nbsp;" + SPEncode.HtmlEncode(filtervalue);
                           }
                           filterset += (i == 0 ? "" : apo + "," + apo) + filtervalue.Replace("'", "''");
                         }
@@ -766,9 +784,9 @@ namespace LanraVex
                       {
                         if (trace)
                         {
-                          dmp += "<br>Multiple Values Filter: " + apo + filterset + apo;
+                          dmp += "<br>Multiple Values Filter: " + SPEncode.HtmlEncode(apo + filterset + apo);
                         }
-                        qry = qry.Replace(filterPname, filterset);
+                        qry = qry.Replace(filterPname, quote + filterset + quote);
                         if (trace)
                         {
                           dmp += "<br>Apostrophe=" + apo;
@@ -776,7 +794,7 @@ namespace LanraVex
                       }
                       else
                       {
-                        qry = qry.Replace(filterPname, filtervalue.Replace("'", "''"));
+                        qry = qry.Replace(filterPname, quote + filtervalue.Replace("'", "''") + quote);
                       }
                     }
                   }
@@ -810,21 +828,23 @@ namespace LanraVex
                 String url = System.Web.HttpContext.Current.Request.Url.ToString();
                 if (trace)
                 {
-                  dmp += "<li>url=" + url;
+                  dmp += "<li>url=" + SPEncode.HtmlEncode(url);
                 }
                 System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(regex);
                 System.Text.RegularExpressions.Match m = rx.Match(url);
                 if (m.Success)
                 {
-                  qry = qry.Replace("{url:" + regex + "}", m.Groups[1].Value.Replace("'", "''"));
+                  string urlQuote = SqlQuote(qry, start);
+                  qry = qry.Replace("{url:" + regex + "}", urlQuote + m.Groups[1].Value.Replace("'", "''") + urlQuote);
                 }
               }
             }
             SPWeb web = SPContext.Current.Web;
             int iPara = -1;
+            int iFrom = 0;
             do
             {
-              iPara = qry.IndexOf("{");
+              iPara = qry.IndexOf("{", iFrom);
               if (iPara >= 0)
               {
                 int iParaEnd = qry.IndexOf("}", iPara + 1);
@@ -836,7 +856,7 @@ namespace LanraVex
                 string paraValue = System.Web.HttpContext.Current.Request.QueryString[paraName];
                 if (!String.IsNullOrEmpty(paraValue))
                 {
-                  paraValue = paraValue.Replace("'", "''");
+                  paraValue = SqlQuote(qry, iPara) + paraValue.Replace("'", "''") + SqlQuote(qry, iPara);
                 }
                 if (String.IsNullOrEmpty(paraValue))
                 {
@@ -846,15 +866,16 @@ namespace LanraVex
                   }
                 }
                 qry = qry.Substring(0, iPara) + paraValue + qry.Substring(iParaEnd + 1);
+                iFrom = iPara + (paraValue ?? "").Length; // the value is not searched for placeholders again
                 if (trace)
                 {
-                  dmp += "<li>Query String:" + paraName + "/" + paraValue + "/" + qry;
+                  dmp += "<li>Query String:" + SPEncode.HtmlEncode(paraName + "/" + paraValue + "/" + qry);
                 }
               }
             } while (iPara >= 0);
             if (trace)
             {
-              dmp += "<li>Query=" + qry;
+              dmp += "<li>Query=" + SPEncode.HtmlEncode(qry);
             }
             String cn = _StrConnection;
             if (String.IsNullOrEmpty(cn))
