@@ -807,11 +807,11 @@ namespace LanraVex
             }
             if (qry.Contains("{uid}"))
             {
-              string lp = System.Web.HttpContext.Current.User.Identity.Name.ToString();
-              lp = lp.Split(new Char[] { '\\' })[1];
-              if (!String.IsNullOrEmpty(lp))
+              string userName = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+              userName = userName.Split(new Char[] { '\\' })[1];
+              if (!String.IsNullOrEmpty(userName))
               {
-                qry = qry.Replace("{uid}", lp.Replace("'", "''"));
+                qry = qry.Replace("{uid}", userName.Replace("'", "''"));
               }
             }
             if (qry.Contains("{url:"))
@@ -1144,8 +1144,8 @@ namespace LanraVex
               float maxValue = 100;
 
               bool noMaxInRangeValue = true;
-              DateTime calcValue = System.DateTime.Now;
-              DateTime refrshVal = System.DateTime.Now;
+              DateTime actVal = System.DateTime.Now;
+              DateTime refVal = System.DateTime.Now;
               DateTime redVal = System.DateTime.Now;
               DateTime yelVal = System.DateTime.Now;
 
@@ -1153,15 +1153,15 @@ namespace LanraVex
               {
                 if (isdatetime)
                 {
-                  calcValue = (DateTime)dRow[0];
-                  if (ccnt > 1) refrshVal = (DateTime)dRow[1];
+                  actVal = (DateTime)dRow[0];
+                  if (ccnt > 1) refVal = (DateTime)dRow[1];
                   if (ccnt > 2) redVal = (DateTime)dRow[2];
                   if (ccnt > 3) yelVal = (DateTime)dRow[3];
 
-                  DateTime ts = calcValue.AddYears(-2000);
+                  DateTime ts = actVal.AddYears(-2000);
                   actValue = System.Convert.ToSingle(ts.Ticks);
 
-                  ts = refrshVal.AddYears(-2000);
+                  ts = refVal.AddYears(-2000);
                   refValue = System.Convert.ToSingle(ts.Ticks);
 
                   ts = redVal.AddYears(-2000);
@@ -1222,11 +1222,11 @@ namespace LanraVex
               char[] parmSplit = new char[] { ',', ';' };
               string[] clrVals = _RangeColors.Split(parmSplit);
               string[] rngVals = _RangeValues.Split(parmSplit);
-              string fyVal = "";
-              string fpVal = "";
-              string flVal = "";
-              string flVal2 = "";
-              string fagString = "g";
+              string yelText = "";
+              string refText = "";
+              string actText = "";
+              string redText = "";
+              string dateFormat = "g";
 
               try
               {
@@ -1257,10 +1257,10 @@ namespace LanraVex
                 lit += "<p>Invalid Range Values:" + _RangeValues + "</p>";
               }
 
-              fyVal = String.Format("{0:n}", yelValue);
-              flVal = String.Format("{0:n}", actValue);
-              fpVal = String.Format("{0:n}", refValue);
-              flVal2 = String.Format("{0:n}", redValue);
+              yelText = String.Format("{0:n}", yelValue);
+              actText = String.Format("{0:n}", actValue);
+              refText = String.Format("{0:n}", refValue);
+              redText = String.Format("{0:n}", redValue);
               // KPI section
               String[] kpiText = _KPILabels.Split(new Char[] { ';' });
               String kpiLabelCol1 = "";
@@ -1301,10 +1301,10 @@ namespace LanraVex
 
                 if (isdatetime)
                 {
-                  kpiValueYel = yelVal.ToString(fagString);
-                  kpiValueCol2 = calcValue.ToString(fagString);
-                  kpiValueCol1 = refrshVal.ToString(fagString);
-                  kpiValueRed = redVal.ToString(fagString);
+                  kpiValueYel = yelVal.ToString(dateFormat);
+                  kpiValueCol2 = actVal.ToString(dateFormat);
+                  kpiValueCol1 = refVal.ToString(dateFormat);
+                  kpiValueRed = redVal.ToString(dateFormat);
                 }
                 if ((_Caption.IndexOf("{percent}") > -1) || kpiLabelCol2.Contains("{percent}")
                   || (_Caption.IndexOf("{percentdeviation}") > -1) || kpiLabelCol2.Contains("{percentdeviation}"))
@@ -1380,24 +1380,24 @@ namespace LanraVex
                 String fx = "{0:n}";
                 if (_Precision > -1)
                   fx = "{0:n" + _Precision + "}";
-                fyVal = string.Format(fx, yelValue);
-                if (fyVal.EndsWith(".00") && (_Precision != 2))
-                  fyVal = fyVal.Replace(".00", "");
-                flVal = string.Format(fx, actValue);
-                if (flVal.EndsWith(".00") && (_Precision != 2))
-                  flVal = flVal.Replace(".00", "");
-                fpVal = string.Format(fx, refValue);
-                if (fpVal.EndsWith(".00") && (_Precision != 2))
-                  fpVal = fpVal.Replace(".00", "");
-                flVal2 = string.Format(fx, redValue);
-                if (flVal2.EndsWith(".00") && (_Precision != 2))
-                  flVal2 = flVal2.Replace(".00", "");
+                yelText = string.Format(fx, yelValue);
+                if (yelText.EndsWith(".00") && (_Precision != 2))
+                  yelText = yelText.Replace(".00", "");
+                actText = string.Format(fx, actValue);
+                if (actText.EndsWith(".00") && (_Precision != 2))
+                  actText = actText.Replace(".00", "");
+                refText = string.Format(fx, refValue);
+                if (refText.EndsWith(".00") && (_Precision != 2))
+                  refText = refText.Replace(".00", "");
+                redText = string.Format(fx, redValue);
+                if (redText.EndsWith(".00") && (_Precision != 2))
+                  redText = redText.Replace(".00", "");
                 if (isdatetime)
                 {
-                  fyVal = yelVal.ToString(fagString);
-                  flVal = calcValue.ToString(fagString);
-                  fpVal = refrshVal.ToString(fagString);
-                  flVal2 = redVal.ToString(fagString);
+                  yelText = yelVal.ToString(dateFormat);
+                  actText = actVal.ToString(dateFormat);
+                  refText = refVal.ToString(dateFormat);
+                  redText = redVal.ToString(dateFormat);
                 }
                 string kpiStyle = "";
                 if (!String.IsNullOrEmpty(kpiCssStyle))
@@ -1431,11 +1431,11 @@ namespace LanraVex
                   lit += "<td><table>";
                   if ((kpiText.Length > 0) && (kpiLabelCol1 != "none"))
                   {
-                    lit += "<tr><td>" + kpiLabelCol1 + ":</td><td align=right>" + fyVal + _KPIUnitOfMeasure + "</td></tr>";
+                    lit += "<tr><td>" + kpiLabelCol1 + ":</td><td align=right>" + yelText + _KPIUnitOfMeasure + "</td></tr>";
                   }
                   if ((kpiText.Length > 1) && (kpiLabelCol2 != "none"))
                   {
-                    lit += "<tr><td style='font-size:10pt'>" + kpiLabelCol2 + ":</td><td align=right><span style='font-size:10pt;color:" + col + "'><strong>" + flVal + _KPIUnitOfMeasure + "</strong></span></td></tr>";
+                    lit += "<tr><td style='font-size:10pt'>" + kpiLabelCol2 + ":</td><td align=right><span style='font-size:10pt;color:" + col + "'><strong>" + actText + _KPIUnitOfMeasure + "</strong></span></td></tr>";
                   }
                   lit += "</table>";
                 }
@@ -1460,10 +1460,10 @@ namespace LanraVex
                   gs += "r," + rc + ",0," + (referenceLinePosition.ToString(new System.Globalization.CultureInfo("en-US"))) + "," + (referenceLineEndpoint.ToString(new System.Globalization.CultureInfo("en-US"))) + ",1|";
                 }
                 float ry = redValue / maxValue;
-                String fy = ry.ToString("F", new System.Globalization.CultureInfo("en-US"));
+                String redRatio = ry.ToString("F", new System.Globalization.CultureInfo("en-US"));
                 ry = yelValue / maxValue;
-                flVal2 = ry.ToString("F", new System.Globalization.CultureInfo("en-US"));
-                gs += "r," + clrVals[0] + ",0,0," + fy + "|r," + clrVals[1] + ",0," + fy + "," + flVal2 + "|r," + clrVals[2] + ",0," + flVal2 + ",1";
+                String yellowRatio = ry.ToString("F", new System.Globalization.CultureInfo("en-US"));
+                gs += "r," + clrVals[0] + ",0,0," + redRatio + "|r," + clrVals[1] + ",0," + redRatio + "," + yellowRatio + "|r," + clrVals[2] + ",0," + yellowRatio + ",1";
                 gs += "&chxt=x";
                 gs += "&chxr=0,0," + (maxValue.ToString(new System.Globalization.CultureInfo("en-US")));
                 string xt = "";
@@ -1481,10 +1481,10 @@ namespace LanraVex
                   dmp += "<li>" + gs.Replace("&ch", "<br>ch");
                 }
                 String urlgraph = "https://chart.googleapis.com";
-                string ussu = System.Configuration.ConfigurationSettings.AppSettings["AEGC_ChartURL"];
-                if (!String.IsNullOrEmpty(ussu))
+                string chartUrlSetting = System.Configuration.ConfigurationSettings.AppSettings["AEGC_ChartURL"];
+                if (!String.IsNullOrEmpty(chartUrlSetting))
                 {
-                  urlgraph = ussu;
+                  urlgraph = chartUrlSetting;
                 }
                 lit += "<img src='" + urlgraph + "/chart" + gs + "' vspace=4 " + (p == 0 ? "" : " width=\"" + p + "%\"") + " >";
               }
@@ -1505,12 +1505,12 @@ namespace LanraVex
                 string gaugeValue = actValue.ToString(new System.Globalization.CultureInfo("en-US"));
                 if (!String.IsNullOrEmpty(test))
                   gaugeValue = test;
-                string gbar2 = maxValue.ToString(new System.Globalization.CultureInfo("en-US"));
-                string gbar1 = redValue.ToString(new System.Globalization.CultureInfo("en-US"));
-                string gbar3 = yelValue.ToString(new System.Globalization.CultureInfo("en-US"));
+                string gaugeMax = maxValue.ToString(new System.Globalization.CultureInfo("en-US"));
+                string gaugeRed = redValue.ToString(new System.Globalization.CultureInfo("en-US"));
+                string gaugeYellow = yelValue.ToString(new System.Globalization.CultureInfo("en-US"));
                 if (trace)
                 {
-                  dmp += "<li>Gauge Value=" + gaugeValue + "/" + gbar1 + "/" + gbar3 + "/" + gbar2;
+                  dmp += "<li>Gauge Value=" + gaugeValue + "/" + gaugeRed + "/" + gaugeYellow + "/" + gaugeMax;
                 }
                 gs += "<div id='AEgauge??'" + capCSS + "></div>";
                 gs += "<script type=\"text/javascript\">\n";
@@ -1519,14 +1519,14 @@ namespace LanraVex
                 gs += "    id: 'AEgauge??',\n";
                 gs += "    value: " + gaugeValue + ",\n";
                 gs += "    min: 0,\n";
-                gs += "    max: " + gbar2 + ",\n";
+                gs += "    max: " + gaugeMax + ",\n";
                 gs += "\tlevelColors: [\n";
                 gs += "      '#" + clrVals[0] + "',\n";
                 gs += "      '#" + clrVals[1] + "',\n";
                 gs += "      '#" + clrVals[2] + "',\n";
                 gs += "      '#" + clrVals[2] + "'\n";
                 gs += "    ],\n";
-                gs += "    levelThresholds: [" + gbar1 + "," + gbar3 + "," + gbar2 + "],\n";
+                gs += "    levelThresholds: [" + gaugeRed + "," + gaugeYellow + "," + gaugeMax + "],\n";
                 gs += "    levelColorsGradient : false,\n";
                 if (kpiText.Length > 0)
                 {
@@ -1611,10 +1611,10 @@ namespace LanraVex
                       }
                       if (!String.IsNullOrEmpty(embVal))
                       {
-                        float dummyF = 0;
-                        if (float.TryParse(embVal, out dummyF))
+                        float embNumber = 0;
+                        if (float.TryParse(embVal, out embNumber))
                         {
-                          embVal = string.Format(System.Globalization.CultureInfo.CurrentCulture, fd, dummyF);
+                          embVal = string.Format(System.Globalization.CultureInfo.CurrentCulture, fd, embNumber);
                         }
                       }
                       capVal = capVal.Replace(embVar, embVal);
@@ -1658,18 +1658,18 @@ namespace LanraVex
                   }
                   if (capVal.Contains("[fa-"))
                   {
-                    int fC = capVal.IndexOf("[fa-");
-                    int fCE = capVal.IndexOf("]", fC + 4);
-                    string fC1 = capVal.Substring(fC + 1, fCE - fC - 1);
-                    capVal = capVal.Replace("[" + fC1 + "]", "<i class='fa " + fC1 + "' aria-hidden='true'></i>");
+                    int iconStart = capVal.IndexOf("[fa-");
+                    int iconEnd = capVal.IndexOf("]", iconStart + 4);
+                    string iconName = capVal.Substring(iconStart + 1, iconEnd - iconStart - 1);
+                    capVal = capVal.Replace("[" + iconName + "]", "<i class='fa " + iconName + "' aria-hidden='true'></i>");
                   }
-                  String pSizex = "";
+                  String tileFloat = "";
                   if (dTable.Rows.Count > 1)
                   {
-                    pSizex = ";float:left;margin-right:8px;margin-bottom:8px";
+                    tileFloat = ";float:left;margin-right:8px;margin-bottom:8px";
                   }
 
-                  lit += "<div title='" + capTooltip + "' style='padding:4px;width:" + w + "px; height:" + w + "px;background-color:#" + capColor + ";" + _CaptionCSS + pSizex + "'>" + capVal + "</div>";
+                  lit += "<div title='" + capTooltip + "' style='padding:4px;width:" + w + "px; height:" + w + "px;background-color:#" + capColor + ";" + _CaptionCSS + tileFloat + "'>" + capVal + "</div>";
                 }
                 else
                 {
