@@ -359,8 +359,7 @@ namespace LanraVex
           opt_value = opt_name.Substring(iValue + 1);
           opt_name = opt_name.Substring(0, iValue);
         }
-        string opt_name_lower = opt_name.ToLower();
-        switch (opt_name_lower)
+        switch (opt_name.ToLower())
         {
           case "titlecolor":
             titleFontColor = opt_value;
@@ -715,99 +714,96 @@ namespace LanraVex
             }
             if (filterProviders.Count > 0)
             {
-              if (filterProviders.Count > 0)
+              foreach (IFilterValues filterProvider in filterProviders)
               {
-                foreach (IFilterValues filterProvider in filterProviders)
+                if (filterProvider != null)
                 {
-                  if (filterProvider != null)
+                  if (trace)
+                  {
+                    dmp += "<li>Found filter values provider:";
+                  }
+                  string filterParameterName = filterProvider.ParameterName;
+                  ReadOnlyCollection<string> filterValues = filterProvider.ParameterValues;
+                  if (filterParameterName != null && filterValues != null)
                   {
                     if (trace)
                     {
-                      dmp += "<li>Found filter values provider:";
+                      dmp += "<br>Filter value from Web Part Filter Connection: " + SPEncode.HtmlEncode(filterParameterName) + ":";
                     }
-                    string filterParameterName = filterProvider.ParameterName;
-                    ReadOnlyCollection<string> filterValues = filterProvider.ParameterValues;
-                    if (filterParameterName != null && filterValues != null)
+                    string filterPname = filterParameterName.Replace(FilterNamePrefix, "");
+                    int f = qry.IndexOf(filterPname);
+                    string apo = "";
+                    if ((f > 0) && (qry.Substring(f - 1, 1) == "'"))
                     {
-                      if (trace)
+                      apo = "'";
+                    }
+                    string quote = SqlQuote(qry, f);
+                    if (quote != "")
+                    {
+                      apo = quote; // outside quotes each value goes in as a string literal
+                    }
+                    bool filtered = false;
+                    string filtervalue = "";
+                    string filterset = "";
+                    for (int i = 0; i < filterValues.Count; i++)
+                    {
+                      if (i == 1)
                       {
-                        dmp += "<br>Filter value from Web Part Filter Connection: " + SPEncode.HtmlEncode(filterParameterName) + ":";
+                        filtered = true;
                       }
-                      string filterPname = filterParameterName.Replace(FilterNamePrefix, "");
-                      int f = qry.IndexOf(filterPname);
-                      string apo = "";
-                      if ((f > 0) && (qry.Substring(f - 1, 1) == "'"))
-                      {
-                        apo = "'";
-                      }
-                      string quote = SqlQuote(qry, f);
-                      if (quote != "")
-                      {
-                        apo = quote; // outside quotes each value goes in as a string literal
-                      }
-                      bool filtered = false;
-                      string filtervalue = "";
-                      string filterset = "";
-                      for (int i = 0; i < filterValues.Count; i++)
-                      {
-                        if (i == 1)
-                        {
-                          filtered = true;
-                        }
-                        filtervalue = filterValues[i];
-                        if (filtervalue == null)
-                        {
-                          if (trace)
-                          {
-                            dmp += "<br>&nbsp;&nbsp;&quot;(empty)&quot;/null";
-                          }
-                          filtervalue = ""; // no filter for null value
-                        }
-                        else if (filtervalue.Length == 0)
-                        {
-                          if (trace)
-                          {
-                            dmp += "<br>&nbsp;&nbsp;empty string";
-                          }
-                          filtervalue = ""; // no filter for empty value
-                        }
-                        else
-                        {
-                          if (trace)
-                          {
-                            dmp += "<br>&nbsp;&nbsp;" + SPEncode.HtmlEncode(filtervalue);
-                          }
-                          filterset += (i == 0 ? "" : apo + "," + apo) + filtervalue.Replace("'", "''");
-                        }
-                      }
-                      if (filtered)
+                      filtervalue = filterValues[i];
+                      if (filtervalue == null)
                       {
                         if (trace)
                         {
-                          dmp += "<br>Multiple Values Filter: " + SPEncode.HtmlEncode(apo + filterset + apo);
+                          dmp += "<br>&nbsp;&nbsp;&quot;(empty)&quot;/null";
                         }
-                        qry = qry.Replace(filterPname, quote + filterset + quote);
+                        filtervalue = ""; // no filter for null value
+                      }
+                      else if (filtervalue.Length == 0)
+                      {
                         if (trace)
                         {
-                          dmp += "<br>Apostrophe=" + apo;
+                          dmp += "<br>&nbsp;&nbsp;empty string";
                         }
+                        filtervalue = ""; // no filter for empty value
                       }
                       else
                       {
-                        qry = qry.Replace(filterPname, quote + filtervalue.Replace("'", "''") + quote);
+                        if (trace)
+                        {
+                          dmp += "<br>&nbsp;&nbsp;" + SPEncode.HtmlEncode(filtervalue);
+                        }
+                        filterset += (i == 0 ? "" : apo + "," + apo) + filtervalue.Replace("'", "''");
                       }
+                    }
+                    if (filtered)
+                    {
+                      if (trace)
+                      {
+                        dmp += "<br>Multiple Values Filter: " + SPEncode.HtmlEncode(apo + filterset + apo);
+                      }
+                      qry = qry.Replace(filterPname, quote + filterset + quote);
+                      if (trace)
+                      {
+                        dmp += "<br>Apostrophe=" + apo;
+                      }
+                    }
+                    else
+                    {
+                      qry = qry.Replace(filterPname, quote + filtervalue.Replace("'", "''") + quote);
                     }
                   }
                 }
-                for (int i = 1; i <= FilterNumber; i++)
-                {
-                  qry = qry.Replace("{" + i + "}", "");
-                }
+              }
+              for (int i = 1; i <= FilterNumber; i++)
+              {
+                qry = qry.Replace("{" + i + "}", "");
               }
             }
             if (qry.Contains("{uid}"))
             {
-              string userName = System.Web.HttpContext.Current.User.Identity.Name.ToString();
+              string userName = System.Web.HttpContext.Current.User.Identity.Name;
               userName = userName.Split(new Char[] { '\\' })[1];
               if (!String.IsNullOrEmpty(userName))
               {
@@ -915,7 +911,6 @@ namespace LanraVex
             }
             if (cx.StartsWith("provider=") || cx.EndsWith(".xls") || cx.EndsWith(".mdb"))
             {
-              SPSecurity.CodeToRunElevated runElev = null;
               if (!cx.StartsWith("provider="))
               {
                 cn = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + cn;
@@ -989,21 +984,17 @@ namespace LanraVex
               OleDbCommand cmd = new OleDbCommand(qry, cnn);
               if (elevated)
               {
-                if (runElev == null)
+                SPSecurity.RunWithElevatedPrivileges(() =>
                 {
-                  runElev = (() =>
+                  if (trace)
                   {
-                    if (trace)
-                    {
-                      dmp += "<li>OLEDB executed elevated";
-                    }
-                    cnn.Open();
-                    OleDbDataReader myReader1 = cmd.ExecuteReader();
-                    dTable.Load(myReader1);
-                    cnn.Close();
-                  });
-                }
-                SPSecurity.RunWithElevatedPrivileges(runElev);
+                    dmp += "<li>OLEDB executed elevated";
+                  }
+                  cnn.Open();
+                  OleDbDataReader myReader1 = cmd.ExecuteReader();
+                  dTable.Load(myReader1);
+                  cnn.Close();
+                });
               }
               else
               {
@@ -1033,7 +1024,6 @@ namespace LanraVex
             }
             else
             {
-              SPSecurity.CodeToRunElevated runElev = null;
               if (trace)
               {
                 dmp += "<li>Pass=" + (String.IsNullOrEmpty(_InnerPassword) ? "" : "***");
@@ -1047,27 +1037,23 @@ namespace LanraVex
               {
                 if (elevated)
                 {
-                  if (runElev == null)
+                  SPSecurity.RunWithElevatedPrivileges(() =>
                   {
-                    runElev = (() =>
+                    if (trace)
                     {
-                      if (trace)
-                      {
-                        dmp += "<li>Executed elevated";
-                      }
-                      SqlDataAdapter myAdapter1 = new SqlDataAdapter(qry, cnn);
-                      if (timeout > 0)
-                      {
-                        myAdapter1.SelectCommand.CommandTimeout = timeout;
-                      }
-                      if (trace)
-                      {
-                        dmp += "<li>CommandTimeout=" + myAdapter1.SelectCommand.CommandTimeout;
-                      }
-                      myAdapter1.Fill(dTable);
-                    });
-                  }
-                  SPSecurity.RunWithElevatedPrivileges(runElev);
+                      dmp += "<li>Executed elevated";
+                    }
+                    SqlDataAdapter myAdapter1 = new SqlDataAdapter(qry, cnn);
+                    if (timeout > 0)
+                    {
+                      myAdapter1.SelectCommand.CommandTimeout = timeout;
+                    }
+                    if (trace)
+                    {
+                      dmp += "<li>CommandTimeout=" + myAdapter1.SelectCommand.CommandTimeout;
+                    }
+                    myAdapter1.Fill(dTable);
+                  });
                 }
                 else
                 {
@@ -1443,9 +1429,8 @@ namespace LanraVex
               }
               else if (_GaugeType == GaugeTypes.BulletGraph)
               {
-                string s = "40";
                 string gs = "";
-                gs += "?chs=" + w + "x" + s;
+                gs += "?chs=" + w + "x40";
                 gs += "&cht=bhs";
                 gs += "&chd=t:" + actValue.ToString(new System.Globalization.CultureInfo("en-US"));
                 gs += "&chds=0," + (maxValue.ToString(new System.Globalization.CultureInfo("en-US")));
@@ -1456,8 +1441,7 @@ namespace LanraVex
                 {
                   float referenceLinePosition = refValue / maxValue;
                   float referenceLineEndpoint = referenceLinePosition + .005f;
-                  String rc = _RefColor;
-                  gs += "r," + rc + ",0," + (referenceLinePosition.ToString(new System.Globalization.CultureInfo("en-US"))) + "," + (referenceLineEndpoint.ToString(new System.Globalization.CultureInfo("en-US"))) + ",1|";
+                  gs += "r," + _RefColor + ",0," + (referenceLinePosition.ToString(new System.Globalization.CultureInfo("en-US"))) + "," + (referenceLineEndpoint.ToString(new System.Globalization.CultureInfo("en-US"))) + ",1|";
                 }
                 float ry = redValue / maxValue;
                 String redRatio = ry.ToString("F", new System.Globalization.CultureInfo("en-US"));
@@ -1494,7 +1478,7 @@ namespace LanraVex
 
                 gs +=
                   "<style>" +
-                  " #AEgauge?? {width:" + w + "px; height:" + ((int)(w * 4 / 5)) + "px;display:inline-block}" +
+                  " #AEgauge?? {width:" + w + "px; height:" + (w * 4 / 5) + "px;display:inline-block}" +
                   "</style>";
 
                 String capCSS = "";
